@@ -233,9 +233,8 @@ sealed class LauncherForm : Form
 
     private void UpdateQualityChecks()
     {
-        foreach (var childAny in qualityMenu.DropDownItems)
+        foreach (ToolStripMenuItem child in qualityMenu.DropDownItems)
         {
-            var child = (ToolStripMenuItem)childAny;
             // Only an exact match on the normalized value is checked, so one item at most is
             // checked.
             child.Checked = string.Equals((string)child.Tag, quality, StringComparison.OrdinalIgnoreCase);
