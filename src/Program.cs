@@ -129,7 +129,7 @@ sealed class LauncherForm : Form
         Icon = File.Exists("FenveVia.ico") ? new Icon("FenveVia.ico") : Icon;
         BackColor = Color.FromArgb(7, 8, 10);
         BuildMenu();
-        LoadGame(WithQuality("https://portal.example/?launcher=1&v=1.0.18"));
+        LoadGame(WithQuality("https://portal.example/?launcher=1&v=" + LauncherVersion));
     }
 
     private void BuildMenu()
